@@ -1,0 +1,5 @@
+namespace TalneRel
+{
+    /// <summary>As telas do programa.</summary>
+    public enum Pagina { Discos, Explorar, Maiores, Antigos, Lixeira }
+}
