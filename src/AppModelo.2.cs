@@ -7,9 +7,6 @@ using TalneRel.Core;
 
 namespace TalneRel
 {
-    // As quatro telas do app.
-    public enum Pagina { Discos, Explorar, Lixeira, Antigos }
-
     // Uma coisa da barra lateral.
     public sealed class ItemMenu : Notificavel
     {

@@ -1131,7 +1131,7 @@ namespace TalneRel
             {
                 DateTime enviado;
                 var estado = Licenca.EstadoLocal(_conta.Email, out enviado);
-                if (estado != Licenca.Estado.Ok)
+                if (estado != Licenca.Estado.Valida)
                 {
                     // The e-mail is kept in the login field so the user only has to press Entrar
                     // again.
@@ -1192,7 +1192,7 @@ namespace TalneRel
             if (resposta.Ok || _conta == null || _conta.Email != email) return;
             // A network error alone keeps the user signed in while the local licence is still
             // valid; revoked, no purchase or an invalid local licence signs out.
-            if (resposta.Erro == "revogada" || resposta.Erro == "sem_compra" || estado != Licenca.Estado.Ok)
+            if (resposta.Erro == "revogada" || resposta.Erro == "sem_compra" || estado != Licenca.Estado.Valida)
             {
                 EmailLogin = email;
                 _conta = null;

@@ -8,7 +8,7 @@ namespace TalneRel.Core
         /// later value.
         /// </summary>
         Outro = 0, Video, Imagem, Audio, Documento,
-        Projeto, Compactado, Instalador, Programa, Sistema
+        Projeto, Compactado, Instalador, Programa, Sistema, Pasta
     }
 
     public static class Produto
