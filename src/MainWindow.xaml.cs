@@ -143,6 +143,11 @@ namespace TalneRel
             _vm.Pagina = Pagina.Discos;
         }
 
+        private void Sair_Click(object sender, RoutedEventArgs e)
+        {
+            _vm.Sair();
+        }
+
         // ---- Diálogos ----
 
         private void MostrarDialogo(Dialogo d)
