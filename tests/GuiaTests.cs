@@ -1,4 +1,3 @@
-using System.IO;
 using TalneRel.Core;
 using Xunit;
 
