@@ -538,7 +538,9 @@ namespace TalneRel
             try
             {
                 var conta = Task.Run(() => Core.Analise.Maiores(raizes, tipo, 300, cts.Token));
-                _tarefaMaiores = conta;
+                // A replaced search may still be walking the tree after its cancel, so PararContas
+                // waits for every search that has not ended, not only the latest.
+                _tarefaMaiores = _tarefaMaiores.IsCompleted ? conta : Task.WhenAll(_tarefaMaiores, conta);
                 var dados = await conta;
                 // The list is sorted from the largest, so the first item sets the full-width bar
                 // and the others are scaled against it.
@@ -625,7 +627,9 @@ namespace TalneRel
             try
             {
                 var conta = Task.Run(() => Core.Analise.Antigos(raizes, limite, acesso, minimo, cts.Token));
-                _tarefaAntigos = conta;
+                // A replaced search may still be walking the tree after its cancel, so PararContas
+                // waits for every search that has not ended, not only the latest.
+                _tarefaAntigos = _tarefaAntigos.IsCompleted ? conta : Task.WhenAll(_tarefaAntigos, conta);
                 var dados = await conta;
                 _antigos = dados;
                 long total = dados.Sum(i => i.No.Tamanho);
@@ -761,6 +765,8 @@ namespace TalneRel
                 // Fixed count of 4 workers for the rescan of one folder, independent of the disk
                 // type used in the full analysis.
                 nova = await Task.Run(() => new Core.Varredor(CancellationToken.None, 4).Varrer(relida));
+                // A search started by a chip during the re-read is stopped too before the tree changes.
+                await PararContas();
                 Core.Analise.Substituir((NoPasta)no, nova);
                 // Worked example: a 10 GB folder where 2 GB stayed locked is re-read at 2 GB, so 8
                 // GB is reported as moved to the Recycle Bin.

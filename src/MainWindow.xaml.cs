@@ -351,8 +351,10 @@ namespace TalneRel
             Raiz.IsHitTestVisible = false;
             Directory.CreateDirectory(_pastaCaptura);
             var log = new System.Collections.Generic.List<string>();
+            // Without --disco, the drive analysed is the one that holds the --teste-lixeira path.
+            var letra = _discoCaptura ?? Path.GetPathRoot(Path.GetFullPath(_testeLixeira)).TrimEnd('\\');
             foreach (var d in _vm.Discos)
-                d.Selecionado = d.Letra.Equals(_discoCaptura, StringComparison.OrdinalIgnoreCase);
+                d.Selecionado = d.Letra.Equals(letra, StringComparison.OrdinalIgnoreCase);
             await _vm.Analisar();
 
             // This picks the first analysed drive, which is the one selected above.
