@@ -13,7 +13,7 @@ namespace TalneRel.Tests
             {
                 Assert.NotNull(fonte);
                 var inicio = new byte[5];
-                fonte.Read(inicio, 0, 5);
+                fonte.ReadExactly(inicio, 0, 5);
                 Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString(inicio));
             }
         }
