@@ -778,8 +778,9 @@ namespace TalneRel
             Ocupado = false;
             Status = "PRONTO";
             // Screens are refreshed only after Ocupado is false, because the re-read and the new
-            // counts should not run while the busy state still blocks the buttons.
-            if (sumiu || nova != null) AtualizarTelas();
+            // counts should not run while the busy state still blocks the buttons. With the tree
+            // unchanged, the searches stopped by PararContas are started again.
+            if (sumiu || nova != null) AtualizarTelas(); else { RecalcularAntigos(); RecalcularMaiores(); }
             await CarregarLixeira();
 
             // An error dialog takes the place of the success notice, with the part that did go
