@@ -21,8 +21,8 @@ namespace TalneRel.Core
         /// <summary>
         /// FILE_ATTRIBUTE_HIDDEN and FILE_ATTRIBUTE_SYSTEM bits.
         /// </summary>
-        public bool Oculto { get { return (Atributos & 0x2) != 0; } }
-        public bool DeSistema { get { return (Atributos & 0x4) != 0; } }
+        public bool Oculto { get { return (Atributos & Win32.Oculto) != 0; } }
+        public bool DeSistema { get { return (Atributos & Win32.Sistema) != 0; } }
 
         public NoPasta Raiz
         {

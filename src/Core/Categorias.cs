@@ -10,7 +10,7 @@ namespace TalneRel.Core
 
         public static readonly string GlifoPasta = "\uF12B";
         /// <summary>
-        /// Display order for categories, in the same order as the enum.
+        /// Display order for categories: the enum's order without Pasta, with Outro last.
         /// </summary>
         public static readonly Categoria[] Todas = { Categoria.Video, Categoria.Imagem, Categoria.Audio, Categoria.Documento, Categoria.Projeto, Categoria.Compactado, Categoria.Instalador, Categoria.Programa, Categoria.Sistema, Categoria.Outro };
 

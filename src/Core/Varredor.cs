@@ -117,7 +117,7 @@ namespace TalneRel.Core
             // Read by the UI as progress. It is volatile so other threads see the latest folder.
             _atual = caminho;
 
-            var subpastas = (List<NoPasta>)null;
+            List<NoPasta> subpastas = null;
             var tamanhoLocal = 0L;
             var arquivosLocal = 0L;
 
@@ -190,9 +190,9 @@ namespace TalneRel.Core
                         // Only files with real local content move a folder's activity dates.
                         if (!naNuvem && tamanho > 0)
                         {
-                            var a2 = a.Atividade;
-                            if (a2 > pasta.Atividade) pasta.Atividade = a2;
-                            var c = Math.Max(a2, a.Acesso);
+                            var atividade = a.Atividade;
+                            if (atividade > pasta.Atividade) pasta.Atividade = atividade;
+                            var c = Math.Max(atividade, a.Acesso);
                             if (c > pasta.AtividadeComAcesso) pasta.AtividadeComAcesso = c;
                         }
                     }
