@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 
 namespace TalneRel.Controles
 {
@@ -15,9 +16,9 @@ namespace TalneRel.Controles
         public static readonly DependencyProperty ValorProperty = DependencyProperty.Register(
             nameof(Valor), typeof(double), typeof(Anel), new PropertyMetadata(0.0, (d, e) =>
             {
-                ((Anel)d).BeginAnimation(ExibidoProperty, new System.Windows.Media.Animation.DoubleAnimation(
+                ((Anel)d).BeginAnimation(ExibidoProperty, new DoubleAnimation(
                     (double)e.NewValue, TimeSpan.FromMilliseconds(900))
-                { EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } });
+                { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
             }));
 
         private static readonly DependencyProperty ExibidoProperty = DependencyProperty.Register(
@@ -73,8 +74,8 @@ namespace TalneRel.Controles
                 var geometria = new PathGeometry();
                 geometria.Figures.Add(arco);
 
-                var traco2 = new Pen(Preenchimento ?? Claro, traco) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
-                dc.DrawGeometry(null, traco2, geometria);
+                var caneta = new Pen(Preenchimento ?? Claro, traco) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
+                dc.DrawGeometry(null, caneta, geometria);
             }
 
             var ppem = VisualTreeHelper.GetDpi(this).PixelsPerDip;

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 
 namespace TalneRel.Controles
 {
@@ -21,9 +22,9 @@ namespace TalneRel.Controles
             nameof(Trilha), typeof(Brush), typeof(BarraSuave), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
 
         private static void AoMudarValor(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
-            ((BarraSuave)d).BeginAnimation(ExibidoProperty, new System.Windows.Media.Animation.DoubleAnimation(
+            ((BarraSuave)d).BeginAnimation(ExibidoProperty, new DoubleAnimation(
                 (double)e.NewValue, TimeSpan.FromMilliseconds(550))
-            { EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut } });
+            { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
 
         public double Valor { get => (double)GetValue(ValorProperty); set => SetValue(ValorProperty, value); }
         public Brush Preenchimento { get => (Brush)GetValue(PreenchimentoProperty); set => SetValue(PreenchimentoProperty, value); }

@@ -142,11 +142,9 @@ namespace TalneRel.Controles
                 est.Escala.BeginAnimation(ScaleTransform.ScaleYProperty, sc);
             }
 
-            UIElement alvo1 = GetRealce(el);
-            UIElement alvo2 = GetRealce2(el);
             // Realce and Realce2 both fade to 1 on enter and to 0 on leave, each skipped when
             // null.
-            foreach (UIElement alvo in new[] { alvo1, alvo2 })
+            foreach (UIElement alvo in new[] { GetRealce(el), GetRealce2(el) })
             {
                 if (alvo == null) { continue; }
                 var op = new DoubleAnimation(entrar ? 1.0 : 0.0, duracao) { EasingFunction = ease };

@@ -48,10 +48,10 @@ namespace TalneRel.Controles
             set { SetValue(SelecionadoProperty, value); }
         }
 
-        //! ao clicar-2x numa pasta dentro do mapa
+        // ao clicar-2x numa pasta dentro do mapa
         public event Action<NoPasta> AbrirPasta;
         public event Action<No> MostrarNoExplorer;
-        //! clique com o botão direito ou botão "voltar" do mouse
+        // clique com o botão direito ou botão "voltar" do mouse
         public event Action Subir;
 
         private const double Cabecalho = 17;   // Altura do rótulo no topo da pasta
@@ -98,7 +98,7 @@ namespace TalneRel.Controles
         protected override int VisualChildrenCount { get { return 2; } }
         protected override Visual GetVisualChild(int i)
         {
-            return i == 0 ? (Visual)_mapa : _realce;
+            return i == 0 ? _mapa : _realce;
         }
 
         // HitTest precisa cair no retângulo do controle inteiro, não só nos
@@ -109,7 +109,7 @@ namespace TalneRel.Controles
             dc.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
         }
 
-        // MARK: - Área: uma pasta por vez, com as subpastas aninhadas dentro dela.
+        // Área: uma pasta por vez, com as subpastas aninhadas dentro dela.
 
         private void Reconstruir()
         {
@@ -143,15 +143,15 @@ namespace TalneRel.Controles
             {
                 // Items of zero or negative size get no block and are not counted in the rest.
                 if (f.Tamanho <= 0) { continue; }
-                double area2 = f.Tamanho * escala;
+                double areaItem = f.Tamanho * escala;
                 // Os itens menores e os que vêm depois deles viram o "resto"
-                if (area2 < AreaMinima || qResto > 0)
+                if (areaItem < AreaMinima || qResto > 0)
                 {
                     resto += f.Tamanho; qResto++;
                 }
                 else
                 {
-                    tamanho.Add(area2);
+                    tamanho.Add(areaItem);
                     no.Add(f);
                 }
             }
@@ -198,7 +198,7 @@ namespace TalneRel.Controles
             }
         }
 
-        //! Fronteiras em pixel inteiro: adjacentes compartilham a borda exata.
+        // Fronteiras em pixel inteiro: adjacentes compartilham a borda exata.
         private static Rect Arredondar(Rect r)
         {
             // Rounding each edge, rather than the width, keeps neighbours sharing the same edge
@@ -229,7 +229,7 @@ namespace TalneRel.Controles
                     break;
                 }
                 int fim = cursor;
-                double soma = 0, piorPaior = double.MaxValue;
+                double soma = 0, piorAnterior = double.MaxValue;
                 while (fim < n)
                 {
                     double novaSoma = soma + v[fim];
@@ -240,8 +240,8 @@ namespace TalneRel.Controles
                                            novaSoma * novaSoma / (d2 * v[fim]));
                     // A row always takes at least one value; it stops growing as soon as adding
                     // the next one makes the worst ratio worse.
-                    if (fim > cursor && pior > piorPaior) { break; }
-                    piorPaior = pior; soma = novaSoma; fim++;
+                    if (fim > cursor && pior > piorAnterior) { break; }
+                    piorAnterior = pior; soma = novaSoma; fim++;
                 }
                 // Row thickness: a sum of 1200 px² along a side of 40 px gives a 30 px strip.
                 double espessura = soma / dim;
@@ -615,7 +615,7 @@ namespace TalneRel.Controles
         /// Frozen brushes and pens cannot be changed, so they can be shared by all instances
         /// through static fields.
         /// </summary>
-        private static T Congelar<T>(T f) where T : System.Windows.Freezable
+        private static T Congelar<T>(T f) where T : Freezable
         {
             f.Freeze();
             return f;
