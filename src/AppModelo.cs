@@ -186,8 +186,7 @@ namespace TalneRel
 
         public async Task CarregarDiscos()
         {
-            var achados = await Task.Run(() => Core.Discos.Listar());
-            var lista = achados;
+            var lista = await Task.Run(() => Core.Discos.Listar());
             Discos.Clear();
             foreach (var info in lista.OrderByDescending(d => d.DoSistema).ThenBy(d => d.Letra))
                 Discos.Add(new DiscoModelo(info));
@@ -761,10 +760,9 @@ namespace TalneRel
             {
                 // Pasta com um arquivo travado lá dentro: o que couber vai para a
                 // Lixeira, e a pasta fica como está, contada pelo tamanho de verdade.
-                var relida = caminho;
                 // Fixed count of 4 workers for the rescan of one folder, independent of the disk
                 // type used in the full analysis.
-                nova = await Task.Run(() => new Core.Varredor(CancellationToken.None, 4).Varrer(relida));
+                nova = await Task.Run(() => new Core.Varredor(CancellationToken.None, 4).Varrer(caminho));
                 // A search started by a chip during the re-read is stopped too before the tree changes.
                 await PararContas();
                 Core.Analise.Substituir((NoPasta)no, nova);

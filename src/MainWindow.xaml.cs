@@ -115,8 +115,8 @@ namespace TalneRel
 
             // Exactly one page is visible at a time; the others are collapsed so they neither take
             // layout space nor receive input.
-            foreach (UIElement pagina2 in Paginas.Children)
-                pagina2.Visibility = pagina2 == destino ? Visibility.Visible : Visibility.Collapsed;
+            foreach (UIElement filho in Paginas.Children)
+                filho.Visibility = filho == destino ? Visibility.Visible : Visibility.Collapsed;
 
             // The background art is full strength only on the Discos page and dims to 35% on the
             // others.
@@ -404,8 +404,8 @@ namespace TalneRel
                         await Task.Delay(100);
                     await Task.Delay(700);
                     Capturar("l6-restaurado");
-                    var de_volta = Analise.Achar(disco.Raiz, _testeLixeira);
-                    log.Add($"restaurado: existe={Directory.Exists(_testeLixeira)}  arquivos={(Directory.Exists(_testeLixeira) ? Directory.GetFiles(_testeLixeira).Length : 0)}  de volta na árvore={de_volta != null}  tamanho na árvore={de_volta?.Tamanho ?? 0L}  ainda na aba={_vm.ItensLixeira.Any(x => x.Item.Origem.Equals(_testeLixeira, StringComparison.OrdinalIgnoreCase))}");
+                    var deVolta = Analise.Achar(disco.Raiz, _testeLixeira);
+                    log.Add($"restaurado: existe={Directory.Exists(_testeLixeira)}  arquivos={(Directory.Exists(_testeLixeira) ? Directory.GetFiles(_testeLixeira).Length : 0)}  de volta na árvore={deVolta != null}  tamanho na árvore={deVolta?.Tamanho ?? 0L}  ainda na aba={_vm.ItensLixeira.Any(x => x.Item.Origem.Equals(_testeLixeira, StringComparison.OrdinalIgnoreCase))}");
                 }
 
                 // l7: esvaziar pede confirmação; cancelado, não toca em nada.
@@ -415,7 +415,7 @@ namespace TalneRel
                 // The empty-recycle-bin dialog is cancelled, so nothing in the recycle bin is
                 // touched.
                 DialogoSecundario_Click(null, null);
-                log.Add($"esvaziar: só a pergunta, cancelada");
+                log.Add("esvaziar: só a pergunta, cancelada");
 
                 // o arquivo tem de continuar exatamente como estava
                 log.Add($"existe depois: {File.Exists(_testeLixeira) || Directory.Exists(_testeLixeira)}  ainda na árvore: {pai.Filhos.Contains(alvo)}  disco depois={disco.Raiz.Tamanho}  livre depois={disco.Info.Livre}  pasta aberta={_vm.PastaAtual?.Caminho ?? "-"}");

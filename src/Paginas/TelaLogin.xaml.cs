@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using TalneRel.Core;
 
 namespace TalneRel.Paginas
 {
@@ -9,7 +10,7 @@ namespace TalneRel.Paginas
         public TelaLogin()
         {
             InitializeComponent();
-            Versao.Text = "TalneRel · versão 1.0";
+            Versao.Text = Produto.Nome + " · versão " + Produto.Versao;
             IsVisibleChanged += delegate(object s, DependencyPropertyChangedEventArgs e)
             {
                 // Focus is deferred through the dispatcher so the box is laid out and focusable
