@@ -25,8 +25,8 @@ namespace TalneRel.Paginas
             var chip = (Chip)((FrameworkElement)sender).DataContext;
             chip.Grupo.Escolher(chip);
             // Voltar para o começo quando o usuário troca o filtro.
-            var lista = System.Windows.Media.VisualTreeHelper.GetChildrenCount(Lista) > 0
-                      ? System.Windows.Media.VisualTreeHelper.GetChild(Lista, 0) as ScrollViewer : null;
+            var lista = VisualTreeHelper.GetChildrenCount(Lista) > 0
+                      ? VisualTreeHelper.GetChild(Lista, 0) as ScrollViewer : null;
             if (lista != null) lista.ScrollToTop();
         }
 

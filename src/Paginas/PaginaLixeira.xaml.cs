@@ -21,8 +21,8 @@ namespace TalneRel.Paginas
             chip.Grupo.Escolher(chip);
             // The template's first visual child is the ScrollViewer, so the list returns to the
             // top when the filter or order changes.
-            var lista = System.Windows.Media.VisualTreeHelper.GetChildrenCount(Lista) > 0
-                      ? System.Windows.Media.VisualTreeHelper.GetChild(Lista, 0) as ScrollViewer : null;
+            var lista = VisualTreeHelper.GetChildrenCount(Lista) > 0
+                      ? VisualTreeHelper.GetChild(Lista, 0) as ScrollViewer : null;
             if (lista != null) lista.ScrollToTop();
         }
 
